@@ -1,0 +1,22 @@
+using System;
+
+namespace RealtimeTrace
+{
+  internal sealed class TraceDataProviderFactory
+  {
+    private TraceDataProviderFactory() { }
+
+    internal static ITraceDataProvider CreateDataProvider(DataProviderType providerType)
+    {
+      try
+      {
+        // Every type other than None, including LogFileAsync and combined flags, gets the log-file
+        // provider.
+        if (providerType == DataProviderType.None) return null;
+        TraceLogFileProvider provider = new TraceLogFileProvider();
+        return provider;
+      }
+      catch (Exception) { return null; }
+    }
+  }
+}
