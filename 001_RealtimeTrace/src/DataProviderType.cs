@@ -10,6 +10,8 @@ namespace RealtimeTrace
   {
     None = 1,
     LogFile = 2,
-    LogFileAsync = 4
+    LogFileAsync = 4,
+    DebugView = 8,
+    Database = 16
   }
 }

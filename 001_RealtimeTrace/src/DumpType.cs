@@ -10,6 +10,9 @@ namespace RealtimeTrace
   {
     XML = 1,
     Binary = 2,
-    Reflection=4
+    Reflection=4,
+    Text = 8,
+    PlainText = 16,
+    Both = 32
   }
 }

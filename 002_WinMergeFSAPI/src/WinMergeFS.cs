@@ -1,4 +1,3 @@
-using DokanNet;
 using RealtimeTrace;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,12 @@ namespace WinMergeFS.Common
         error = 1,
         info = 2,
         verbose = 3,
-        debug = 4
+        debug = 4,
+        Error = 1,
+        Information = 2,
+        Verbose = 3,
+        Debug = 4,
+        FullTrace = 5
     }
 
     //declare the delegate plugins have to implement
