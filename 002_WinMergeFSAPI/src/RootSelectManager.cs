@@ -178,9 +178,8 @@ namespace WinMergeFS.API
                     _logger("InitializeExternPlugins: No external plugins found.", LogLevel.Information);
                     return;
                 }
-                // The existence check above uses Plugin_Dir, but the files are listed here from a
-                // lowercase "plugins" path. The two only match on a case-insensitive file system.
-                string[] files = Directory.GetFiles(Environment.CurrentDirectory + "\\plugins\\" , "*.dll");
+                // The files are listed from the same Plugin_Dir the existence check above uses.
+                string[] files = Directory.GetFiles(Plugin_Dir , "*.dll");
                 if (files.Length == 0)
                 {
                     _logger("InitializeExternPlugins: No external plugins found.", LogLevel.Information);

@@ -11,7 +11,7 @@ namespace WinMergeFS.API
     /// <summary>
     /// This class represents the API to the WinMergeFS functionality
     /// </summary>
-	public class WinMergeFS
+	public class WinMergeFS : Itraceable
 	{
         #region RealtimeTrace
 
@@ -212,7 +212,7 @@ namespace WinMergeFS.API
             {
                 TraceFactory.InsertTrace(this, ex, profile);
                 // Only MountDrive rethrows; the exclusive mount and both unmount methods swallow
-                // errors after tracing them, so callers cannot tell those calls failed.
+                // errors after tracing them, so callers read HasErrors and LastError to tell.
                 throw;
             }
         }
