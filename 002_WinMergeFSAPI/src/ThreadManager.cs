@@ -150,8 +150,8 @@ namespace WinMergeFS.API
             try
             {
                 // UnmountProfile only asks Dokan to unmount; each worker removes its own entry
-                // later, on its own thread, so this loop does not change the dictionary directly.
-                foreach (MountEntry me in _mounts.Values)
+                // later, on its own thread, so the loop runs over a copy of the entries.
+                foreach (MountEntry me in new List<MountEntry>(_mounts.Values))
                 {
                     UnmountProfile(me.Profile);
                 }

@@ -1,0 +1,82 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Dokan;
+using WinMergeFS.Common;
+using Xunit;
+using Api = WinMergeFS.API.WinMergeFS;
+
+namespace WinMergeFSTests
+{
+    public class MountTests
+    {
+        [Fact]
+        public void MountedLetterIsListedServedRefusedTwiceAndFreedByUnmount()
+        {
+            Profile first;
+            using (Drive drive = new Drive('K', Drive.Diskspace(), new RootEntry(Drive.Root("a.txt"), false)))
+            {
+                first = drive.Profile;
+                Assert.Same(first, drive.Api.MountedDrives['K']);
+                Assert.Equal("a.txt", drive.Read("\\a.txt"));
+                Assert.Contains("MergeFS: Mounting device: K", drive.Log);
+
+                string log = TraceLog.Read();
+                Profile second = new Profile("other", "OTHER", 'K', first.Roots, first.Plugins);
+                drive.Api.MountDrive(second);
+                Assert.Same(first, drive.Api.MountedDrives['K']);
+                Assert.Same(drive.Ops, DokanNet.MountedOperations('K'));
+                Assert.Contains("Driveletter already used", TraceLog.Read().Substring(log.Length));
+            }
+            Assert.Null(DokanNet.MountedOperations('K'));
+            Assert.True(Drive.Unmounted(new Api(), 'K'));
+        }
+
+        [Fact]
+        public void UnmountAllFreesEveryLetter()
+        {
+            Drive one = new Drive('N', Drive.Diskspace(), new RootEntry(Drive.Root(), false));
+            Drive two = new Drive('O', Drive.Diskspace(), new RootEntry(Drive.Root(), false));
+            one.Api.UnmountAll();
+            Assert.True(Drive.WaitFor(() => Drive.Unmounted(one.Api, 'N') && Drive.Unmounted(one.Api, 'O')));
+            Assert.Null(DokanNet.MountedOperations('N'));
+            Assert.Null(DokanNet.MountedOperations('O'));
+        }
+
+        [Fact]
+        public void ExclusiveMountBlocksItsCallerUntilUnmountedAndIsNotListed()
+        {
+            Api api = new Api();
+            Profile profile = new Profile("x", "X", 'X', new[] { new RootEntry(Drive.Root("a.txt"), false) }.ToList(), Drive.Diskspace());
+            Thread caller = new Thread(() => api.MountDriveExclusive(profile));
+            caller.Start();
+            DokanOperations ops = Drive.WaitFor(() => DokanNet.MountedOperations('X'));
+            Assert.NotNull(ops);
+            Assert.False(caller.Join(200));
+            Assert.False(api.MountedDrives.ContainsKey('X'));
+            api.UnmountDrive(profile);
+            Assert.True(caller.Join(5000));
+            Assert.Null(DokanNet.MountedOperations('X'));
+        }
+
+        [Fact]
+        public void FailedCallsLeaveTheErrorStatusOnTheApi()
+        {
+            Api api = new Api();
+            api.UnmountDrive(null);
+            Assert.True(api.HasErrors);
+            Assert.StartsWith("Object reference not set", api.LastError);
+
+            api = new Api();
+            Assert.Throws<NullReferenceException>(() => api.MountDrive(null));
+            Assert.True(api.HasErrors);
+            Assert.StartsWith("Object reference not set", api.LastError);
+        }
+
+        [Fact]
+        public void VersionIsTheApiAssemblyVersion()
+        {
+            Assert.Equal(typeof(Api).Assembly.GetName().Version.ToString(), Api.Version);
+        }
+    }
+}
