@@ -64,7 +64,6 @@ namespace Dokan
     public class DokanNet
     {
         private static Dictionary<char, DokanOperations> _mounted = new Dictionary<char, DokanOperations>();
-        private static Dictionary<char, ManualResetEvent> _released = new Dictionary<char, ManualResetEvent>();
 
         /// <summary>
         /// Serves the operations under the options' drive letter until DokanUnmount of that letter,
@@ -72,15 +71,14 @@ namespace Dokan
         /// </summary>
         public static int DokanMain(DokanOptions options, DokanOperations operations)
         {
-            ManualResetEvent released = new ManualResetEvent(false);
             lock (_mounted)
             {
                 if (_mounted.ContainsKey(options.DriveLetter))
                     return -5;
                 _mounted.Add(options.DriveLetter, operations);
-                _released.Add(options.DriveLetter, released);
+                while (MountedOperations(options.DriveLetter) == operations)
+                    Monitor.Wait(_mounted);
             }
-            released.WaitOne();
             operations.Unmount(new DokanFileInfo());
             return 0;
         }
@@ -89,11 +87,9 @@ namespace Dokan
         {
             lock (_mounted)
             {
-                if (!_mounted.ContainsKey(driveLetter))
+                if (!_mounted.Remove(driveLetter))
                     return -1;
-                _mounted.Remove(driveLetter);
-                _released[driveLetter].Set();
-                _released.Remove(driveLetter);
+                Monitor.PulseAll(_mounted);
                 return 0;
             }
         }
