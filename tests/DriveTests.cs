@@ -14,12 +14,13 @@ namespace WinMergeFSTests
         public void ListingMergesRootsAndFilesOpenFromTheRootThatHoldsThem()
         {
             string first = Drive.Root("a.txt", "shared.txt");
-            string second = Drive.Root("b.txt", "sub\\");
+            string second = Drive.Root("b.txt", "sub\\", "sub\\x.txt", "subx.txt");
             File.WriteAllText(second + "\\shared.txt", "longer text");
             using (Drive drive = new Drive('D', Drive.Diskspace(), new RootEntry(first, false), new RootEntry(second, false)))
             {
                 var listing = drive.List("\\");
-                Assert.Equal(new[] { "a.txt", "b.txt", "shared.txt", "sub" }, listing.Select(f => f.FileName).OrderBy(n => n));
+                Assert.Equal(new[] { "a.txt", "b.txt", "shared.txt", "sub", "subx.txt" }, listing.Select(f => f.FileName).OrderBy(n => n));
+                Assert.Equal(0, drive.Ops.FindFiles("\\sub", new System.Collections.ArrayList(), new DokanFileInfo()));
                 Assert.Equal("shared.txt".Length, listing.Single(f => f.FileName == "shared.txt").Length);
                 Assert.Equal("b.txt", drive.Read("\\b.txt"));
                 ulong free = 0, total = 0, totalFree = 0;
@@ -72,8 +73,9 @@ namespace WinMergeFSTests
         [Fact]
         public void ReadOnlyRootRefusesChanges()
         {
+            string writable = Drive.Root("w.txt", "sub\\");
             string root = Drive.Root("a.txt", "sub\\");
-            using (Drive drive = new Drive('G', Drive.Diskspace(), new RootEntry(root, true)))
+            using (Drive drive = new Drive('G', Drive.Diskspace(), new RootEntry(writable, false), new RootEntry(root, true)))
             {
                 DokanFileInfo info = new DokanFileInfo();
                 uint written = 0;
@@ -82,9 +84,13 @@ namespace WinMergeFSTests
                 Assert.Equal(-5, drive.Ops.SetEndOfFile("\\a.txt", 0, info));
                 drive.Ops.Cleanup("\\a.txt", info);
                 Assert.Equal(-5, drive.Ops.DeleteFile("\\a.txt", info));
-                Assert.Equal(-5, drive.Ops.MoveFile("\\a.txt", "\\b.txt", false, info));
+                Assert.Equal(-5, drive.Ops.MoveFile("\\a.txt", "\\w.txt", true, info));
+                Assert.True(File.Exists(writable + "/w.txt"));
                 Assert.Equal(-5, drive.Ops.SetFileAttributes("\\sub", FileAttributes.Normal, info));
                 Assert.Equal(-5, drive.Ops.SetFileTime("\\a.txt", DateTime.Now, DateTime.Now, DateTime.Now, info));
+                DateTime time = new DateTime(2001, 2, 3);
+                Assert.Equal(-5, drive.Ops.SetFileTime("\\sub", default(DateTime), default(DateTime), time, info));
+                Assert.NotEqual(time, Directory.GetLastWriteTime(root + "/sub"));
                 Assert.Equal("a.txt", File.ReadAllText(root + "/a.txt"));
             }
         }
@@ -92,11 +98,18 @@ namespace WinMergeFSTests
         [Fact]
         public void DeleteOnCloseRemovesFilesAndFoldersButNotFoldersThatHoldFiles()
         {
-            string first = Drive.Root("a.txt", "empty\\", "full\\", "full\\x.txt");
+            string first = Drive.Root("a.txt", "empty.txt", "empty\\", "full\\y\\", "full\\y\\x.txt");
+            File.WriteAllText(first + "/empty.txt", "");
             string second = Drive.Root("empty\\");
             using (Drive drive = new Drive('H', Drive.Diskspace(), new RootEntry(first, false), new RootEntry(second, false)))
             {
                 DokanFileInfo info = new DokanFileInfo();
+                Assert.Equal(0, drive.Create("\\a.txt", FileMode.Open, info));
+                Assert.Equal(0, drive.Ops.GetFileInformation("\\a.txt", new FileInformation(), info));
+                drive.List("\\");
+                DokanFileInfo empty = new DokanFileInfo();
+                Assert.Equal(0, drive.Ops.GetFileInformation("\\empty.txt", new FileInformation(), empty));
+                Assert.False(empty.IsDirectory);
                 Assert.Equal(0, drive.Ops.DeleteFile("\\a.txt", info));
                 info.DeleteOnClose = true;
                 Assert.Equal(0, drive.Ops.Cleanup("\\a.txt", info));
@@ -109,7 +122,7 @@ namespace WinMergeFSTests
                 Assert.Equal(0, drive.Ops.Cleanup("\\empty", folder));
                 Assert.False(Directory.Exists(first + "/empty"));
                 Assert.False(Directory.Exists(second + "/empty"));
-                Assert.True(File.Exists(first + "/full/x.txt"));
+                Assert.True(File.Exists(first + "/full/y/x.txt"));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Dokan;
@@ -21,15 +22,26 @@ namespace WinMergeFSTests
                 Assert.Equal("a.txt", drive.Read("\\a.txt"));
                 Assert.Contains("MergeFS: Mounting device: K", drive.Log);
 
-                string log = TraceLog.Read();
                 Profile second = new Profile("other", "OTHER", 'K', first.Roots, first.Plugins);
-                drive.Api.MountDrive(second);
+                Assert.Equal("Driveletter already used", Assert.Throws<ApplicationException>(() => drive.Api.MountDrive(second)).Message);
+                Assert.True(drive.Api.HasErrors);
                 Assert.Same(first, drive.Api.MountedDrives['K']);
                 Assert.Same(drive.Ops, DokanNet.MountedOperations('K'));
-                Assert.Contains("Driveletter already used", TraceLog.Read().Substring(log.Length));
             }
             Assert.Null(DokanNet.MountedOperations('K'));
             Assert.True(Drive.Unmounted(new Api(), 'K'));
+        }
+
+        [Fact]
+        public void FailedMountFreesItsLetterForALaterMount()
+        {
+            Api api = new Api();
+            string root = Drive.Root() + "/missing";
+            api.MountDrive(new Profile("l", "L", 'L', new[] { new RootEntry(root, false) }.ToList(), Drive.Diskspace()));
+            Assert.True(Drive.WaitFor(() => Drive.Unmounted(api, 'L')));
+            Directory.CreateDirectory(root);
+            using (Drive drive = new Drive('L', Drive.Diskspace(), new RootEntry(root, false)))
+                Assert.Equal(0, drive.Write("\\new.txt", "x"));
         }
 
         [Fact]

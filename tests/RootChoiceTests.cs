@@ -42,7 +42,7 @@ namespace WinMergeFSTests
         public void MinFreeSpaceLowersRootsUnderItsParameterUntilNoRootIsLeft()
         {
             string root = Drive.Root();
-            var plugins = Drive.Plugins(new ProfilePluginEntry("diskspace", 0, 100, 0), new ProfilePluginEntry("minfreespace", 1, 0, 1));
+            var plugins = Drive.Plugins(new ProfilePluginEntry("minfreespace", 1, 0, 1), new ProfilePluginEntry("diskspace", 0, 100, 0));
             using (Drive drive = new Drive('R', plugins, new RootEntry(root, false)))
             {
                 Assert.Equal(0, drive.Write("\\small.txt", "x"));

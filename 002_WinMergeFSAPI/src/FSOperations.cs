@@ -29,7 +29,7 @@ namespace WinMergeFS.API
         /// </summary>
         private Dictionary<string, ArrayList> _cache;
         /// <summary>
-        /// Per-entry cache keyed by directory path plus entry name, filled as a side effect of
+        /// Per-entry cache keyed by the entry's virtual path, filled as a side effect of
         /// FindFiles. GetFileInformation reads it before touching the disk.
         /// </summary>
         private Dictionary<string, FileInformation> _cache_files;
@@ -594,9 +594,7 @@ namespace WinMergeFS.API
                     fileinfo.LastAccessTime = f.LastAccessTime;
                     fileinfo.LastWriteTime = f.LastWriteTime;
                     fileinfo.Length = f.Length;
-                    // Length 0 is used as the directory test, so an empty file served from the
-                    // cache is also reported as a directory.
-                    if (f.Length == 0)
+                    if ((f.Attributes & FileAttributes.Directory) != 0)
                     {
                         info.IsDirectory = true;
                     }
@@ -610,9 +608,6 @@ namespace WinMergeFS.API
                     rootnr = _rootselecthelper.GetFileRoot(filename);
                     if (rootnr >=0)
                     {
-                        // This branch is for a path found as a file, yet it marks it as a
-                        // directory.
-                        info.IsDirectory = true;
                         string realname;
                         FileInfo f;
                         realname = _rootselecthelper.GetFilePath(filename,rootnr);
@@ -726,7 +721,7 @@ namespace WinMergeFS.API
                                         // happen if an entry is already cached for this path, for
                                         // example when the list is rebuilt without a clear in
                                         // between.
-                                        _cache_files.Add(filename + fi.FileName, fi);
+                                        _cache_files.Add(filename.TrimEnd('\\') + "\\" + fi.FileName, fi);
                                     }
                                 }
                             }
@@ -840,9 +835,7 @@ namespace WinMergeFS.API
                         // is not being set, so that field is skipped.
                         if (ctime.Year > 1 && Directory.Exists(_profile.Roots[i].RootPath + filename))
                         {
-                            // Read-only status is checked on the root GetDirectoryRoot reports,
-                            // not on root i, which is the one being written.
-                            if (!_profile.Roots[_rootselecthelper.GetDirectoryRoot(filename)].ReadOnly)
+                            if (!_profile.Roots[i].ReadOnly)
                             {
 
                                 Directory.SetCreationTime(_profile.Roots[i].RootPath + filename, ctime);
@@ -855,7 +848,7 @@ namespace WinMergeFS.API
                         }
                         if (atime.Year > 1 && Directory.Exists(_profile.Roots[i].RootPath + filename))
                         {
-                            if (!_profile.Roots[_rootselecthelper.GetDirectoryRoot(filename)].ReadOnly)
+                            if (!_profile.Roots[i].ReadOnly)
                             {
                                 Directory.SetLastAccessTime(_profile.Roots[i].RootPath + filename, atime);
                             }
@@ -867,7 +860,7 @@ namespace WinMergeFS.API
                         }
                         if (mtime.Year > 1 && Directory.Exists(_profile.Roots[i].RootPath + filename))
                         {
-                            if (!_profile.Roots[_rootselecthelper.GetDirectoryRoot(filename)].ReadOnly)
+                            if (!_profile.Roots[i].ReadOnly)
                             {
                                 Directory.SetLastWriteTime(_profile.Roots[i].RootPath + filename, mtime);
                             }
@@ -944,8 +937,8 @@ namespace WinMergeFS.API
         }
 
         /// <summary>
-        /// Only checks for files in every copy of the directory. The recursive delete happens in
-        /// Cleanup. Subdirectories are not counted by Directory.GetFiles.
+        /// Only checks for entries in every copy of the directory. The recursive delete happens in
+        /// Cleanup.
         /// </summary>
         public int DeleteDirectory(string filename, DokanFileInfo info)
         {
@@ -955,7 +948,7 @@ namespace WinMergeFS.API
             {
                 if (Directory.Exists(_profile.Roots[i].RootPath + filename))
                 {                    
-                    string[] files = Directory.GetFiles(_profile.Roots[i].RootPath + filename);
+                    string[] files = Directory.GetFileSystemEntries(_profile.Roots[i].RootPath + filename);
                     if (files != null && files.Length > 0)
                     {
                         return -Win32FileError.ERROR_DIR_NOT_EMPTY;
@@ -982,6 +975,10 @@ namespace WinMergeFS.API
                     {
                         return 0;
                     }
+                    if (_profile.Roots[existingRootId].ReadOnly)
+                    {                       
+                        return -Win32FileError.ERROR_ACCESS_DENIED;
+                    }
                     int r;
                     r = _rootselecthelper.GetFileRoot(newname);
                     if (r >= 0)
@@ -996,15 +993,8 @@ namespace WinMergeFS.API
                             {                                
                                 return -Win32FileError.ERROR_ACCESS_DENIED;
                             }
-                            // An existing target in any root is deleted before the read-only check
-                            // on the source's root. A later refusal may therefore leave the target
-                            // already gone.
                             File.Delete(_profile.Roots[r].RootPath + newname);
                         }
-                    }
-                    if (_profile.Roots[existingRootId].ReadOnly)
-                    {                       
-                        return -Win32FileError.ERROR_ACCESS_DENIED;
                     }
 
                     CreateNeededSubDirs(newname, existingRootId);

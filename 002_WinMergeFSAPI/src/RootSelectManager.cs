@@ -250,9 +250,7 @@ namespace WinMergeFS.API
                 }
                 if (!isDirectory)
                 {
-                    // Plugins run in the order the Plugins dictionary enumerates them, not by
-                    // their Position value.
-                    foreach (ProfilePluginEntry _p in _profile.Plugins.Values)
+                    foreach (ProfilePluginEntry _p in _profile.Plugins.Values.OrderBy(e => e.Position))
                     {
                         if (_fileratinghandler.ContainsKey(_p.PluginID))
                         {
@@ -269,7 +267,7 @@ namespace WinMergeFS.API
                     }
                     return CalcBestRoot(_rootrating);
                 }
-                foreach (ProfilePluginEntry _p in _profile.Plugins.Values)
+                foreach (ProfilePluginEntry _p in _profile.Plugins.Values.OrderBy(e => e.Position))
                 {
                     if (_dirratinghandler.ContainsKey(_p.PluginID))
                     {

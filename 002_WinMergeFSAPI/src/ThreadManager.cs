@@ -122,14 +122,13 @@ namespace WinMergeFS.API
                 }
                 else
                 {
-                    // Caught just below and only traced, so the caller is never told the mount was
-                    // refused.
                     throw new ApplicationException("Driveletter already used");
                 }
             }
             catch (Exception ex)
             {
                 TraceFactory.InsertTrace(this, ex, profile);
+                throw;
             }
         }
 
@@ -199,13 +198,14 @@ namespace WinMergeFS.API
                 _logger(string.Format("Thread: Mounting device: {0}", p.DriveLetter), LogLevel.FullTrace);
                 DokanNet.DokanMain(opt, new FSOperations(p, _logger));
                 // Runs only after DokanMain returns, i.e. once the drive is unmounted; this frees
-                // the letter so the profile can be mounted again. If DokanMain throws, this is
-                // skipped and the letter stays registered.
+                // the letter so the profile can be mounted again. If DokanMain throws, the catch
+                // frees it.
                 _mounts.Remove(p.DriveLetter);
                 _logger(string.Format("Thread: Device unmounted: {0}", p.DriveLetter), LogLevel.FullTrace);
             }
             catch (Exception ex)
             {
+                _mounts.Remove(((Profile)profile).DriveLetter);
                 TraceFactory.InsertTrace(this, ex, profile);
             }
         }
