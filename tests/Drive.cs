@@ -41,13 +41,9 @@ namespace WinMergeFSTests
             WaitFor(() => Unmounted(Api, Profile.DriveLetter));
         }
 
-        /// <summary>
-        /// MountedDrives answers null while a worker thread is taking its drive off the table.
-        /// </summary>
         public static bool Unmounted(Api api, char letter)
         {
-            var drives = api.MountedDrives;
-            return drives != null && !drives.ContainsKey(letter);
+            return !api.MountedDrives.ContainsKey(letter);
         }
 
         public static T WaitFor<T>(Func<T> probe)

@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Dokan;
 using WinMergeFS.Common;
 using Xunit;
@@ -27,6 +29,8 @@ namespace WinMergeFSTests
                 Assert.Equal(0, drive.Ops.GetDiskFreeSpace(ref free, ref total, ref totalFree, new DokanFileInfo()));
                 Assert.Equal((ulong)new DriveInfo(first.Substring(0, 1)).TotalSize, total);
 
+                File.WriteAllText(second + "\\sub\\added.txt", "added");
+                Assert.True(Drive.WaitFor(() => drive.List("\\sub").Any(f => f.FileName == "added.txt")));
                 File.WriteAllText(second + "\\added.txt", "added");
                 Assert.True(Drive.WaitFor(() => drive.List("\\").Any(f => f.FileName == "added.txt")));
             }
@@ -83,6 +87,7 @@ namespace WinMergeFSTests
                 Assert.Equal(-5, drive.Ops.WriteFile("\\a.txt", new byte[] { 1 }, ref written, 0, info));
                 Assert.Equal(-5, drive.Ops.SetEndOfFile("\\a.txt", 0, info));
                 drive.Ops.Cleanup("\\a.txt", info);
+                Assert.Equal(-5, drive.Create("\\a.txt", FileMode.Create, info));
                 Assert.Equal(-5, drive.Ops.DeleteFile("\\a.txt", info));
                 Assert.Equal(-5, drive.Ops.MoveFile("\\a.txt", "\\w.txt", true, info));
                 Assert.True(File.Exists(writable + "/w.txt"));
@@ -156,6 +161,43 @@ namespace WinMergeFSTests
                 Assert.Equal(0, drive.Ops.FlushFileBuffers("\\c.txt", info));
                 Assert.Equal(0, drive.Ops.CloseFile("\\c.txt", info));
                 Assert.Equal("c.", File.ReadAllText(second + "/c.txt"));
+            }
+        }
+
+        [Fact]
+        public void ReadsOpensAndListingsOnManyThreadsAtOnceAllSucceed()
+        {
+            using (Drive drive = new Drive('J', Drive.Diskspace(), new RootEntry(Drive.Root("a.txt", "b.txt"), false)))
+            {
+                int failures = 0;
+                DokanFileInfo held = new DokanFileInfo();
+                Assert.Equal(0, drive.Create("\\a.txt", FileMode.Open, held));
+                Action read = () =>
+                {
+                    uint count = 0;
+                    if (drive.Ops.ReadFile("\\a.txt", new byte[16], ref count, 0, held) != 0 || count != 5)
+                        Interlocked.Increment(ref failures);
+                };
+                Action open = () =>
+                {
+                    DokanFileInfo info = new DokanFileInfo();
+                    uint written = 0;
+                    if (drive.Create("\\b.txt", FileMode.Open, info) != 0 || drive.Ops.WriteFile("\\b.txt", new byte[] { 98 }, ref written, 0, info) != 0)
+                        Interlocked.Increment(ref failures);
+                    drive.Ops.Cleanup("\\b.txt", info);
+                };
+                Action list = () =>
+                {
+                    if (drive.Ops.FindFiles("\\", new ArrayList(), new DokanFileInfo()) != 0)
+                        Interlocked.Increment(ref failures);
+                };
+                Thread[] threads = new[] { read, open, open, list, list }.Select(step => new Thread(() => { for (int i = 0; i < 500; i++) step(); })).ToArray();
+                foreach (Thread thread in threads)
+                    thread.Start();
+                foreach (Thread thread in threads)
+                    thread.Join();
+                drive.Ops.Cleanup("\\a.txt", held);
+                Assert.Equal(0, failures);
             }
         }
     }

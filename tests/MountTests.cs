@@ -56,6 +56,27 @@ namespace WinMergeFSTests
         }
 
         [Fact]
+        public void MountedDrivesAnswersWhileWorkersTakeTheirDrivesOff()
+        {
+            Api api = new Api();
+            Profile profile = new Profile("y", "Y", 'Y', new[] { new RootEntry(Drive.Root(), false) }.ToList(), Drive.Diskspace());
+            int nulls = 0;
+            bool done = false;
+            Thread reader = new Thread(() => { while (!Volatile.Read(ref done)) if (api.MountedDrives == null) nulls++; }) { IsBackground = true };
+            reader.Start();
+            for (int i = 0; i < 30; i++)
+            {
+                api.MountDrive(profile);
+                Assert.NotNull(Drive.WaitFor(() => DokanNet.MountedOperations('Y')));
+                api.UnmountDrive(profile);
+                Assert.True(Drive.WaitFor(() => Drive.Unmounted(api, 'Y')));
+            }
+            Volatile.Write(ref done, true);
+            reader.Join();
+            Assert.Equal(0, nulls);
+        }
+
+        [Fact]
         public void ExclusiveMountBlocksItsCallerUntilUnmountedAndIsNotListed()
         {
             Api api = new Api();

@@ -36,9 +36,8 @@ namespace WinMergeFS.API
         private object _cache_lock;
         private object _cache_files_lock;
         /// <summary>
-        /// Open streams keyed by the number stored in DokanFileInfo.Context. The lock guards only
-        /// Add and Remove. The ContainsKey checks and the indexer reads in the callbacks happen
-        /// outside it.
+        /// Open streams keyed by the number stored in DokanFileInfo.Context. The lock guards every
+        /// lookup, Add and Remove, and the _count that numbers the handles.
         /// </summary>
         private Dictionary<ulong, FileStream> _handles;
         private object _handles_lock;
@@ -57,15 +56,16 @@ namespace WinMergeFS.API
                 fsw = new List<FileSystemWatcher>();
                 for (int x = 0; x < Profile.Roots.Count; x++)
                 {
-                    // One watcher per root. Any change in any root, including changes made through
-                    // this drive, invalidates every cached listing. Watcher events come on
-                    // thread-pool threads, which is why the caches are only touched under their
-                    // locks.
+                    // One watcher per root, subfolders included. Any change in any root, including
+                    // changes made through this drive, invalidates every cached listing. Watcher
+                    // events come on thread-pool threads, which is why the caches are only touched
+                    // under their locks.
                     fsw.Add(new FileSystemWatcher(Profile.Roots[x].RootPath));
                     fsw[x].Changed += new FileSystemEventHandler(FSOperations_Changed);
                     fsw[x].Created += new FileSystemEventHandler(FSOperations_Created);
                     fsw[x].Deleted += new FileSystemEventHandler(FSOperations_Deleted);
                     fsw[x].Renamed += new RenamedEventHandler(FSOperations_Renamed);
+                    fsw[x].IncludeSubdirectories = true;
                     fsw[x].EnableRaisingEvents = true;
                 }
 
@@ -234,6 +234,11 @@ namespace WinMergeFS.API
                         _logger("                  <-- ERROR_PATH_NOT_FOUND", LogLevel.Debug);
                         return -Win32FileError.ERROR_PATH_NOT_FOUND;
                     }
+                    // Create and Truncate cut the existing file, which a read-only root refuses.
+                    if (_profile.Roots[rootid].ReadOnly && (mode == FileMode.Create || mode == FileMode.Truncate))
+                    {
+                        return -Win32FileError.ERROR_ACCESS_DENIED;
+                    }
                     realfilename = _rootselecthelper.GetFilePath(filename, rootid);
                 }
                 _logger("                  --> " + realfilename, LogLevel.Debug);
@@ -245,9 +250,9 @@ namespace WinMergeFS.API
                 // into _handles. ReadFile, WriteFile, FlushFileBuffers, SetEndOfFile,
                 // SetAllocationSize, Cleanup and CloseFile find the stream again through
                 // info.Context. _count is bumped before the add, so the first handle is 1.
-                info.Context = ++_count;
                 lock (_handles_lock)
                 {
+                    info.Context = ++_count;
                     _handles.Add(_count, f);
                 }
                 // Opening an existing file changes no listing, so the cache is kept. A new file
@@ -293,7 +298,7 @@ namespace WinMergeFS.API
                 // OpenDirectory uses post-increment, so the context it stores equals the number
                 // the next CreateFile will take after its own pre-increment. Directory contexts
                 // are never added to _handles, so file lookups ignore them.
-                info.Context = _count++;
+                lock (_handles_lock) { info.Context = _count++; }
                 if (filename == null)
                     filename = "";
                 if(_rootselecthelper.GetDirectoryRoot(filename) >= 0)
@@ -365,15 +370,14 @@ namespace WinMergeFS.API
                 else 
                 {
                     // close if still open
-                    if (info.Context != null && _handles.ContainsKey((ulong)info.Context))
+                    f = null;
+                    lock (_handles_lock)
                     {
-                        f = _handles[(ulong)info.Context];
-                        lock (_handles_lock)
-                        {
+                        if (info.Context != null && _handles.TryGetValue((ulong)info.Context, out f))
                             _handles.Remove((ulong)info.Context);
-                        }
-                        f.Close();                       
                     }
+                    if (f != null)
+                        f.Close();
 
                     if (info.DeleteOnClose)
                     {                       
@@ -419,15 +423,14 @@ namespace WinMergeFS.API
             if (!info.IsDirectory)
             {
                 // close open sessions
-                if (info.Context != null && _handles.ContainsKey((ulong)info.Context))
+                f = null;
+                lock (_handles_lock)
                 {
-                    f = _handles[(ulong)info.Context];
-                     lock (_handles_lock)
-                    {
+                    if (info.Context != null && _handles.TryGetValue((ulong)info.Context, out f))
                         _handles.Remove((ulong)info.Context);
-                    }
-                    f.Close();
                 }
+                if (f != null)
+                    f.Close();
             }
             return 0;
         }
@@ -443,9 +446,9 @@ namespace WinMergeFS.API
                 {
                     FileStream fs;
 
-                 if (_handles.ContainsKey((ulong)info.Context))
+                 lock (_handles_lock) { _handles.TryGetValue((ulong)info.Context, out fs); }
+                 if (fs != null)
                  {
-                    fs =_handles[(ulong)info.Context];
 
                     // Every read seeks first because Dokan gives absolute offsets and one stream
                     // serves all reads on the handle. readBytes may be less than the buffer, down
@@ -482,9 +485,9 @@ namespace WinMergeFS.API
                 FileStream fs;
                 // Casting the context assumes it is set. A null Context throws in the unboxing
                 // cast and ends in the generic catch, returning -1.
-                if (_handles.ContainsKey((ulong)info.Context))
-                {                   
-                    fs = _handles[(ulong)info.Context];
+                lock (_handles_lock) { _handles.TryGetValue((ulong)info.Context, out fs); }
+                if (fs != null)
+                {
                     // An offset of -1 is taken to mean append. Any other value is absolute from
                     // the start of the file.
                     if (offset == -1)
@@ -558,9 +561,9 @@ namespace WinMergeFS.API
             try
             {
                 FileStream f;
-                if (_handles.ContainsKey((ulong)info.Context))
+                lock (_handles_lock) { _handles.TryGetValue((ulong)info.Context, out f); }
+                if (f != null)
                 {
-                    f = _handles[(ulong)info.Context];
                     f.Flush();                 
                 }
                 return 0;
@@ -581,13 +584,14 @@ namespace WinMergeFS.API
             _logger("FSOp: GetFileInformation: " + filename, LogLevel.Debug);
             try
             {
-                // Cached entries come only from FindFiles. The cache read and the later lookups
-                // are not done under _cache_files_lock.
-                if (_cache_files.ContainsKey(filename))
+                // Cached entries come only from FindFiles. The cache is read under _cache_files_lock.
+                FileInformation cached;
+                lock (_cache_files_lock) { _cache_files.TryGetValue(filename, out cached); }
+                if (cached != null)
                 {
                     FileInformation f;
 
-                    f = _cache_files[filename];
+                    f = cached;
 
                     fileinfo.Attributes = f.Attributes;
                     fileinfo.CreationTime = f.CreationTime;
@@ -664,18 +668,19 @@ namespace WinMergeFS.API
 
                 info.IsDirectory = true;
 
-                // The read of _cache is not done under _cache_lock, so a ClearCache between
-                // ContainsKey and the indexer can throw KeyNotFoundException, which is caught
-                // below and turned into -1.
-                if (_cache.ContainsKey(filename))
+                // The cache is read under _cache_lock, so a ClearCache on a watcher thread cannot
+                // take the entry away between the lookup and its use.
+                ArrayList cached;
+                lock (_cache_lock) { _cache.TryGetValue(filename, out cached); }
+                if (cached != null)
                 {
-                    _logger("FSOp: FindFiles: Cache for " + filename + " available. Cache contains " + _cache[filename].Count + " entries.", LogLevel.Debug);
+                    _logger("FSOp: FindFiles: Cache for " + filename + " available. Cache contains " + cached.Count + " entries.", LogLevel.Debug);
                     // A cached empty result stays FILE_NOT_FOUND until the next clear.
-                    if (_cache[filename].Count == 0)
+                    if (cached.Count == 0)
                     {
                         return -Win32FileError.ERROR_FILE_NOT_FOUND;
                     }
-                    files.AddRange(_cache[filename]);
+                    files.AddRange(cached);
                     return 0;
                 }
 
@@ -702,10 +707,11 @@ namespace WinMergeFS.API
                                 bool cont = false;
                                 // This is a linear duplicate scan, so a listing with n entries
                                 // does about n squared comparisons. Dokan's list may already hold
-                                // entries, and they take part in the comparison.
+                                // entries, and they take part in the comparison. Names differing
+                                // only in letter case are the same name on Windows.
                                 foreach (FileInformation f in files)
                                 {
-                                    if (f.FileName.Equals(fi.FileName))
+                                    if (f.FileName.Equals(fi.FileName, StringComparison.OrdinalIgnoreCase))
                                     {
                                         cont = true;
                                         break;
@@ -717,11 +723,9 @@ namespace WinMergeFS.API
                                    _logger("      >> "+filename+fi.FileName,LogLevel.Debug);
                                     lock (_cache_files_lock)
                                     {
-                                        // Dictionary.Add throws on a duplicate key. That can
-                                        // happen if an entry is already cached for this path, for
-                                        // example when the list is rebuilt without a clear in
-                                        // between.
-                                        _cache_files.Add(filename.TrimEnd('\\') + "\\" + fi.FileName, fi);
+                                        // Set, not added: another thread listing the same folder
+                                        // at the same time may have cached this entry already.
+                                        _cache_files[filename.TrimEnd('\\') + "\\" + fi.FileName] = fi;
                                     }
                                 }
                             }
@@ -745,8 +749,9 @@ namespace WinMergeFS.API
                 }
                 lock (_cache_lock)
                 {
-                    // The caller's list object itself is cached, not a copy.
-                    _cache.Add(filename, files);
+                    // The caller's list object itself is cached, not a copy. Set, not added, for the
+                    // same reason as the entries above.
+                    _cache[filename] = files;
                 }
                 _logger("FSOp: FindFiles: Cache for " + filename + " created. Cache contains " + files.Count + " entries.", LogLevel.Debug);
                 return found;
@@ -1038,10 +1043,11 @@ namespace WinMergeFS.API
         public int SetEndOfFile(string filename, long length, DokanFileInfo info)
         {
             _logger("FSOp: SetEndOfFile: Filename: " + filename + ", length: " + length, LogLevel.Debug);
-            FileStream f;
-            if ((info.Context != null) && _handles.ContainsKey((ulong)info.Context))
+            FileStream f = null;
+            if (info.Context != null)
+                lock (_handles_lock) { _handles.TryGetValue((ulong)info.Context, out f); }
+            if (f != null)
             {
-                f = _handles[(ulong)info.Context];             
                     if (_profile.Roots[_rootselecthelper.GetFileRoot(filename)].ReadOnly)
                     {
                         return -Win32FileError.ERROR_ACCESS_DENIED;
@@ -1066,10 +1072,11 @@ namespace WinMergeFS.API
         {
             // alloc is superset of EOF so need to query and set if they differ)
             _logger("FSOp: SetAllocationSize: Filename: " + filename + ", length: " + length, LogLevel.Debug);
-            FileStream f;
-            if ((info.Context != null) && _handles.ContainsKey((ulong)info.Context))
+            FileStream f = null;
+            if (info.Context != null)
+                lock (_handles_lock) { _handles.TryGetValue((ulong)info.Context, out f); }
+            if (f != null)
             {
-                f = _handles[(ulong)info.Context];               
                     if (f.Length > length)
                     {
                         if (_profile.Roots[_rootselecthelper.GetFileRoot(filename)].ReadOnly)

@@ -12,7 +12,8 @@ namespace WinMergeFS.API
         private const int DokanThreadCount = 20;
         /// <summary>
         /// Static, so every ThreadManager shares one table of mounted drive letters; keyed by
-        /// letter, so each letter holds at most one mount.
+        /// letter, so each letter holds at most one mount. Callers and worker threads use it only
+        /// under a lock on the table itself.
         /// </summary>
         static private Dictionary<char,MountEntry> _mounts = new Dictionary<char,MountEntry>();
         DataProviderType _RealTimeTraceProvider = DataProviderType.Database;
@@ -88,9 +89,12 @@ namespace WinMergeFS.API
                 try
                 {
                     Dictionary<char, Profile> ret = new Dictionary<char, Profile>();
-                    foreach (MountEntry me in _mounts.Values)
+                    lock (_mounts)
                     {
-                        ret.Add(me.Profile.DriveLetter, me.Profile);
+                        foreach (MountEntry me in _mounts.Values)
+                        {
+                            ret.Add(me.Profile.DriveLetter, me.Profile);
+                        }
                     }
 
                     return ret;
@@ -111,18 +115,21 @@ namespace WinMergeFS.API
         {
             try
             {
-                if (_mounts.ContainsKey(profile.DriveLetter) == false)
+                lock (_mounts)
                 {
-                    _logger(string.Format("ThreadManager: Mounting device {0}", profile.DriveLetter), LogLevel.FullTrace);
-                    Thread a = new Thread(new ParameterizedThreadStart(ThreadMethode));
-                    // The entry is registered before the thread starts, so a second call for the
-                    // same letter is rejected even while the mount is still starting.
-                    _mounts.Add(profile.DriveLetter, MountEntry.NewEntry(a, profile));
-                    a.Start(profile);
-                }
-                else
-                {
-                    throw new ApplicationException("Driveletter already used");
+                    if (_mounts.ContainsKey(profile.DriveLetter) == false)
+                    {
+                        _logger(string.Format("ThreadManager: Mounting device {0}", profile.DriveLetter), LogLevel.FullTrace);
+                        Thread a = new Thread(new ParameterizedThreadStart(ThreadMethode));
+                        // The entry is registered before the thread starts, so a second call for the
+                        // same letter is rejected even while the mount is still starting.
+                        _mounts.Add(profile.DriveLetter, MountEntry.NewEntry(a, profile));
+                        a.Start(profile);
+                    }
+                    else
+                    {
+                        throw new ApplicationException("Driveletter already used");
+                    }
                 }
             }
             catch (Exception ex)
@@ -150,7 +157,9 @@ namespace WinMergeFS.API
             {
                 // UnmountProfile only asks Dokan to unmount; each worker removes its own entry
                 // later, on its own thread, so the loop runs over a copy of the entries.
-                foreach (MountEntry me in new List<MountEntry>(_mounts.Values))
+                List<MountEntry> entries;
+                lock (_mounts) { entries = new List<MountEntry>(_mounts.Values); }
+                foreach (MountEntry me in entries)
                 {
                     UnmountProfile(me.Profile);
                 }
@@ -200,12 +209,12 @@ namespace WinMergeFS.API
                 // Runs only after DokanMain returns, i.e. once the drive is unmounted; this frees
                 // the letter so the profile can be mounted again. If DokanMain throws, the catch
                 // frees it.
-                _mounts.Remove(p.DriveLetter);
+                lock (_mounts) { _mounts.Remove(p.DriveLetter); }
                 _logger(string.Format("Thread: Device unmounted: {0}", p.DriveLetter), LogLevel.FullTrace);
             }
             catch (Exception ex)
             {
-                _mounts.Remove(((Profile)profile).DriveLetter);
+                lock (_mounts) { _mounts.Remove(((Profile)profile).DriveLetter); }
                 TraceFactory.InsertTrace(this, ex, profile);
             }
         }

@@ -163,9 +163,11 @@ namespace WinMergeFS.API
         /// <param name="level">The loglevel which indicates importance</param>
         public void RaiseLogEvent(string message, LogLevel level)
         {
-            // With no subscribers the message is dropped silently.
-            if (_LoggerEvent != null)
-                _LoggerEvent(message, level);
+            // With no subscribers the message is dropped silently. The handlers are read once, so
+            // a handler removed on another thread after the check cannot leave a null to call.
+            LoggerEventHandler handlers = _LoggerEvent;
+            if (handlers != null)
+                handlers(message, level);
         }
 
         /// <summary>
