@@ -38,8 +38,10 @@ namespace RealtimeTrace
     }
 
     /// <summary>
-    /// Holds the objects currently being dumped. It is a shared static list with no locking.
+    /// Holds the objects currently being dumped on this thread. Each thread has its own list, made
+    /// on first use, so tracing on several threads at once needs no locking.
     /// </summary>
+    [ThreadStatic]
     static List<object> _DumpingObjects = new List<object>();
     private static bool AddDumpingObject(object obj)
     {
@@ -94,14 +96,14 @@ namespace RealtimeTrace
     /// </summary>
     public static string ToDump(object sender)
     {
+      // Stops recursion when an object's dump reaches back to an object already being dumped.
+      // It returns before the try, so the outer dump keeps the object on the list.
+      if (IsDumping(sender)) return "Aborted to prevent infinite loop";
       try
       {
         if (sender == null) return "null";
         if (sender is ValueType) return sender.ToString();
         if (sender is string) return sender.ToString();
-
-        // Stops recursion when an object's dump reaches back to an object already being dumped.
-        if (IsDumping(sender)) return "Aborted to prevent infinite loop";
 
         AddDumpingObject(sender);
 
@@ -118,8 +120,7 @@ namespace RealtimeTrace
       }
       finally
       {
-        // Runs on every return path, including the early one at line 691. An object that was
-        // already being dumped is therefore removed from the list here.
+        // Runs on every return path of the try, so the object this call added leaves the list.
         RemoveDumpingObject(sender);
       }
 
