@@ -139,8 +139,8 @@ namespace WinMergeFS.Common
                     var disk = GetSpaceInfo(i);
 
                     // Two roots on one disk must not be counted twice, or the free space would be
-                    // inflated.
-                    if (!driveletters.Contains(disk.DriveLetter))
+                    // inflated. "c" and "C" are the same disk.
+                    if (!driveletters.Contains(disk.DriveLetter, StringComparer.OrdinalIgnoreCase))
                     {
                         ret.FreeSpaceAvailable += disk.FreeSpaceAvailable;
                         ret.TotalSize += disk.TotalSize;
