@@ -13,8 +13,7 @@ namespace RealtimeTrace
         // Every type other than None, including LogFileAsync and combined flags, gets the log-file
         // provider.
         if (providerType == DataProviderType.None) return null;
-        TraceLogFileProvider provider = new TraceLogFileProvider();
-        return provider;
+        return new TraceLogFileProvider();
       }
       catch (Exception) { return null; }
     }

@@ -46,8 +46,7 @@ namespace RealtimeTrace
 		{
 			try
 			{
-				TraceInfo traceInfo = new TraceInfo(ex0, InstanceCount);
-				return traceInfo;
+				return new TraceInfo(ex0, InstanceCount);
 			}
 			catch (Exception)
 			{
@@ -65,8 +64,7 @@ namespace RealtimeTrace
 		{
 			try
 			{
-				TraceInfo traceInfo = new TraceInfo(ex0, InstanceCount, args);
-				return traceInfo;
+				return new TraceInfo(ex0, InstanceCount, args);
 			}
 			catch (Exception)
 			{

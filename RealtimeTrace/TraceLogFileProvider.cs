@@ -186,8 +186,7 @@ namespace RealtimeTrace
 				}
 				return true;
 			}
-			catch
-			(Exception)
+			catch (Exception)
 			{
 				return false;
 			}
@@ -386,7 +385,6 @@ namespace RealtimeTrace
 				{
 					return true;
 				}
-				System.Text.StringBuilder stringBuilder0 = stringBuilder;
 				string strValue;
 
 				//string margins
@@ -395,49 +393,49 @@ namespace RealtimeTrace
 				if (paramInfoCollection == null)
 				{
 					strValue = string.Format("{0}\t{1}", m1, "no parameters");
-					stringBuilder0.AppendLine(strValue);
+					stringBuilder.AppendLine(strValue);
 					return true;
 				}
 				if (paramInfoCollection.Count == 0)
 				{
 					strValue = string.Format("{0}\t{1}", m1, "no parameters");
-					stringBuilder0.AppendLine(strValue);
+					stringBuilder.AppendLine(strValue);
 					return true;
 				}
 
 				int indexp = -1;
-				string strNull;
+				string strDetailValue;
 				foreach (ITraceParamInfo paramInfo in paramInfoCollection)
 				{
 					indexp += 1;
 					if (indexp > 0)
 					{
 						strValue = string.Format("{0}\t---------------------", m1);
-						stringBuilder0.AppendLine(strValue);
+						stringBuilder.AppendLine(strValue);
 					}
 					if (paramInfo != null)
 					{
 						// Position is zero-based, so a parameter at position 0 shows as Param1.
 						// Parameters made from a name only keep position -1 and show as Param0.
 						strValue = string.Format("{0}\tParam{1} Name, Type : {2}, {3} ", m1, paramInfo.Position + 1, paramInfo.Name, paramInfo.ParameterType);
-						stringBuilder0.AppendLine(strValue);
+						stringBuilder.AppendLine(strValue);
 						strValue = string.Format("{0}\tParam{1} Value..... : '{2}'", m1, paramInfo.Position + 1, paramInfo.Value);
-						stringBuilder0.AppendLine(strValue);
+						stringBuilder.AppendLine(strValue);
 						strValue = string.Format("{0}\tParam{1} Dump...... : '{2}'", m1, paramInfo.Position + 1, paramInfo.Dump);
-						stringBuilder0.AppendLine(strValue);
+						stringBuilder.AppendLine(strValue);
 						if (paramInfo.Details != null && paramInfo.Details.Count != 0)
 						{
 							foreach (string strDetail in paramInfo.Details.Keys)
 							{
 								// Detail values that are null are written as the word null rather
 								// than as an empty string.
-								strNull = "null";
+								strDetailValue = "null";
 								if (paramInfo.Details[strDetail] != null)
 								{
-									strNull = paramInfo.Details[strDetail].ToString();
+									strDetailValue = paramInfo.Details[strDetail].ToString();
 								}
-								strValue = string.Format("{0}\tParam{1} {2} : '{3}'", m1, paramInfo.Position + 1, strDetail, strNull);
-								stringBuilder0.AppendLine(strValue);
+								strValue = string.Format("{0}\tParam{1} {2} : '{3}'", m1, paramInfo.Position + 1, strDetail, strDetailValue);
+								stringBuilder.AppendLine(strValue);
 							}
 						}
 					}

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 
-#pragma warning disable 0219
-
 namespace RealtimeTrace
 {
 	/// <summary>
@@ -171,8 +169,7 @@ namespace RealtimeTrace
 				}
 				return true;
 			}
-			catch
-			(Exception)
+			catch (Exception)
 			{
 				return false;
 			}
