@@ -97,13 +97,13 @@ namespace WinMergeFS.API
                     _drroot["readonly"] = Profile.Roots[i].ReadOnly;
                     _Dataset.Tables["roots"].Rows.Add(_drroot);
                 }
-                foreach (ProfilePluginEntry _plugins in Profile.Plugins.Values)
+                foreach (ProfilePluginEntry _plugin in Profile.Plugins.Values)
                 {
                     DataRow _drplugins = _Dataset.Tables["plugins"].NewRow();
-                    _drplugins["pluginid"] = _plugins.PluginID;
-                    _drplugins["position"] = _plugins.Position;
-                    _drplugins["multiply"] = _plugins.Multiply;
-                    _drplugins["parameter"] = _plugins.Parameter;
+                    _drplugins["pluginid"] = _plugin.PluginID;
+                    _drplugins["position"] = _plugin.Position;
+                    _drplugins["multiply"] = _plugin.Multiply;
+                    _drplugins["parameter"] = _plugin.Parameter;
                     _Dataset.Tables["plugins"].Rows.Add(_drplugins);
                 }
                 // The file is written from a fresh DataSet holding a single general row. Roots
@@ -135,8 +135,7 @@ namespace WinMergeFS.API
                // null.
                try
                {
-                   Profile _Profile = new Profile(Description, VolumeID, DriveLetter, Roots, Plugins);
-                   return _Profile;
+                   return new Profile(Description, VolumeID, DriveLetter, Roots, Plugins);
                }
                catch (Exception ex)
                {

@@ -200,7 +200,6 @@ namespace WinMergeFS.API
                         IRootSelectPlugin plugin = (IRootSelectPlugin)Activator.CreateInstance(type);
                         plugin.PluginRegister(_profile, _logger, ref _fileratinghandler, ref _dirratinghandler);
                         _plugins.Add(plugin);
-                        plugin = null;
                     }
                 }
             }
@@ -303,7 +302,7 @@ namespace WinMergeFS.API
                     return _rootrating.IndexOf(-2);
                 int _maxrating = _rootrating.Max();
                 if (_maxrating > 0)
-                    return _rootrating.IndexOf(_rootrating.Max());
+                    return _rootrating.IndexOf(_maxrating);
                 return -1;
             }
             catch (Exception ex)

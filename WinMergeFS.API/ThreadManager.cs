@@ -120,11 +120,11 @@ namespace WinMergeFS.API
                     if (_mounts.ContainsKey(profile.DriveLetter) == false)
                     {
                         _logger(string.Format("ThreadManager: Mounting device {0}", profile.DriveLetter), LogLevel.FullTrace);
-                        Thread a = new Thread(new ParameterizedThreadStart(ThreadMethode));
+                        Thread thread = new Thread(new ParameterizedThreadStart(ThreadMethode));
                         // The entry is registered before the thread starts, so a second call for the
                         // same letter is rejected even while the mount is still starting.
-                        _mounts.Add(profile.DriveLetter, MountEntry.NewEntry(a, profile));
-                        a.Start(profile);
+                        _mounts.Add(profile.DriveLetter, MountEntry.NewEntry(thread, profile));
+                        thread.Start(profile);
                     }
                     else
                     {
