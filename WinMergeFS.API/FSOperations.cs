@@ -295,9 +295,9 @@ namespace WinMergeFS.API
         {
             try
             {
-                // OpenDirectory uses post-increment, so the context it stores equals the number
-                // the next CreateFile will take after its own pre-increment. Directory contexts
-                // are never added to _handles, so file lookups ignore them.
+                // OpenDirectory uses post-increment, so right after a CreateFile the context it
+                // stores equals that file's number. Directory contexts are never added to
+                // _handles; Cleanup and CloseFile tell them apart by IsDirectory.
                 lock (_handles_lock) { info.Context = _count++; }
                 if (filename == null)
                     filename = "";
@@ -589,16 +589,12 @@ namespace WinMergeFS.API
                 lock (_cache_files_lock) { _cache_files.TryGetValue(filename, out cached); }
                 if (cached != null)
                 {
-                    FileInformation f;
-
-                    f = cached;
-
-                    fileinfo.Attributes = f.Attributes;
-                    fileinfo.CreationTime = f.CreationTime;
-                    fileinfo.LastAccessTime = f.LastAccessTime;
-                    fileinfo.LastWriteTime = f.LastWriteTime;
-                    fileinfo.Length = f.Length;
-                    if ((f.Attributes & FileAttributes.Directory) != 0)
+                    fileinfo.Attributes = cached.Attributes;
+                    fileinfo.CreationTime = cached.CreationTime;
+                    fileinfo.LastAccessTime = cached.LastAccessTime;
+                    fileinfo.LastWriteTime = cached.LastWriteTime;
+                    fileinfo.Length = cached.Length;
+                    if ((cached.Attributes & FileAttributes.Directory) != 0)
                     {
                         info.IsDirectory = true;
                     }

@@ -179,8 +179,8 @@ namespace WinMergeFS.API
             {
                 try
                 {
-                    // This returns the ThreadManager's own dictionary, not a snapshot; callers see
-                    // later mounts and unmounts through it.
+                    // A copy of the mount table, taken now; later mounts and unmounts do not
+                    // change it.
                     return _tm.MountedProfiles;
                 }
                 catch (Exception ex)

@@ -14,7 +14,7 @@ namespace WinMergeFS.Common
     /// </summary>
     public class RootSelectHelper : Itraceable
     {
-        #region Constructor
+        #region RealtimeTrace
         private void InitializeRealTimeTrace()
         {
             //set the default values
